@@ -94,7 +94,7 @@ namespace Pram
 
         // stdout and stderr can be null to explicitly opt out from capturing the output.
         // <remarks>The caller is responsible for disposing stdout and stderr.</remarks>
-        public abstract int StartAttached(Timeout waitTimeout, Stream appOutput, Stream appError, params string[] arguments);
+        public abstract int StartAttached(Timeout startupWaitTimeout, Stream standardOut, Stream standardError, params string[] applicationArguments);
 
         public abstract void Kill();
 

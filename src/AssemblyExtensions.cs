@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using NiceIO;
 
@@ -6,6 +9,12 @@ namespace Pram
 {
     public static class AssemblyExtensions
     {
+        /// <summary>
+        /// The TAttribute instances on the assembly's types that derive from TBase.
+        /// </summary>
+        public static IEnumerable<TAttribute> FindAllAttributeInstancesIn<TAttribute, TBase>(this Assembly assembly) where TAttribute : Attribute =>
+            assembly.GetTypes().Where(t => typeof(TBase).IsAssignableFrom(t)).SelectMany(t => t.GetCustomAttributes<TAttribute>(false));
+
         public static void ExtractResource(this Assembly assembly, string resource, Stream stream)
         {
             using var resStream = assembly.GetManifestResourceStream(resource);

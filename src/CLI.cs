@@ -247,7 +247,7 @@ namespace Pram
                     Run = _ =>
                     {
                         var controller = ApplicationControllerFrom(Arguments.Provider.Value, Options.EnvironmentId.Value, Options.Architecture.Value, Arguments.ApplicationIdOrLocalPath.Value);
-                        controller.StartDetached(startupWaitTimeout: Options.WaitForStartup.Value, Arguments.OptionalLaunchArgs.Values);
+                        controller.StartDetached(Options.WaitForStartup.Value, Arguments.OptionalLaunchArgs.Values);
                         return 0;
                     }
                 },

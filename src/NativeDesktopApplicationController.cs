@@ -82,7 +82,7 @@ namespace Pram
             if (alreadyRunning)
                 throw new PramException("Application is already running");
 
-            var exitState = Execute(command, waitTimeout, output: appOutput, error: appError).ThrowOnTimeout();
+            var exitState = Execute(command, waitTimeout, throwOnFailure: false, appOutput: appOutput, appError: appError).ThrowOnTimeout();
 
             return exitState.ExitCode;
         }

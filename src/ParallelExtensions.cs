@@ -7,7 +7,7 @@ namespace Pram
 {
     public static class ParallelExtensions
     {
-        public static void ForEachLongRunning<T>(IEnumerable<T> source, Action<T> body)
+        public static void ForEachLongRunning<T>(this IEnumerable<T> source, Action<T> body)
         {
             // Each item gets its own long-running task, so a large input starts many threads at
             // once. This blocks until all finish; failures surface as an AggregateException.

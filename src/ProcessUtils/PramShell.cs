@@ -315,7 +315,7 @@ namespace Pram.ProcessUtils
 
             public override string ToString() => CommandLine;
 
-            public static Command CreateDotnetInvocation(NPath executable, params string[] arguments) => CreateDotnetInvocation(executable, arguments.AsEnumerable());
+            public static Command CreateDotnetInvocation(NPath executable, params string[] arguments) => CreateDotnetInvocation(executable, (IEnumerable<string>)arguments);
 
             /// <summary>
             /// Only a .dll is rewritten. For example, "tool.dll x" becomes "dotnet tool.dll x",

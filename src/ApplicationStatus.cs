@@ -1,0 +1,8 @@
+namespace Pram
+{
+    public enum ApplicationStatus
+    {
+        Unknown,
+        Running
+    }
+}

@@ -1,0 +1,8 @@
+namespace Pram
+{
+    public enum DeploymentSchemeHint
+    {
+        Default,
+        Retail
+    }
+}

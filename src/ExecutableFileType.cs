@@ -1,0 +1,11 @@
+namespace Pram
+{
+    public enum ExecutableFileType
+    {
+        Unknown,
+        ELF,
+        MachO,
+        WASM,
+        PE
+    }
+}

@@ -1,0 +1,9 @@
+namespace Pram
+{
+    /// <summary>
+    /// Marks a property outside the standardized set; env-props --brief leaves these out.
+    /// </summary>
+    public interface ICustomProperty
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace Pram
+{
+    public enum LogLevel
+    {
+        Error,
+        Info,
+        Verbose,
+        VeryVerbose
+    }
+}

@@ -1,0 +1,10 @@
+namespace Pram
+{
+    public enum SyncAction
+    {
+        UpToDate,
+        Synchronized,
+        Removed,
+        Ignored
+    }
+}
