@@ -76,6 +76,8 @@ namespace Pram
                 }
             }
 
+            // A longer pid left by an earlier holder would otherwise show through after this one.
+            _lockFileStream.SetLength(0);
             // leaveOpen keeps the locked stream alive after the writer is disposed. Releasing it
             // would drop the lock.
             using (var writer = new StreamWriter(_lockFileStream, Encoding.UTF8, 16, leaveOpen: true))

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Pram.Exceptions;
@@ -22,14 +24,44 @@ namespace Pram.ProcessUtils
         static extern int setsid();
 
         /// <summary>
+        /// Set when the group is not pram's own: the group it already leads may hold other
+        /// processes, such as the rest of a shell pipeline, so only its descendants count.
+        /// </summary>
+        readonly bool _onlyDescendants;
+
+        /// <summary>
         /// Constructing this class makes the current process a session leader. setsid fails when
-        /// the process already leads a process group, and that failure throws here.
+        /// the process already leads a process group, as when an interactive shell starts it.
         /// </summary>
         public ProcessGroupPosix()
         {
             var ret = setsid();
             if (ret == -1)
-                throw new PramException($"Failed to create a session with setsid, failed with {Marshal.GetLastWin32Error()}");
+            {
+                Log.Line($"Failed to create a session with setsid, failed with {Marshal.GetLastWin32Error()}; tracking only processes started by pram", LogLevel.VeryVerbose);
+                _onlyDescendants = true;
+            }
+        }
+
+        static int ParentOf(int pid) => OperatingSystem.IsLinux()
+            // The command name in /proc/<pid>/stat is in parentheses; the state and the parent's pid follow it.
+            ? int.Parse(File.ReadAllText($"/proc/{pid}/stat").Split(") ").Last().Split(' ')[1])
+            : int.Parse(PramShell.Execute("ps", "-o", "ppid=", "-p", pid.ToString()).StdOut.Trim());
+
+        static bool IsCurrentOrDescendant(int pid)
+        {
+            try
+            {
+                for (; pid > 1; pid = ParentOf(pid))
+                    if (pid == Environment.ProcessId)
+                        return true;
+            }
+            catch (Exception e) when (e is IOException || e is PramException)
+            {
+                // The process ended while its ancestry was read.
+            }
+
+            return false;
         }
 
         public override IEnumerable<HostProcess> GetProcessesInGroup()
@@ -51,7 +83,7 @@ namespace Pram.ProcessUtils
                     continue;
                 }
 
-                if (!child.HasExited)
+                if (!child.HasExited && (!_onlyDescendants || IsCurrentOrDescendant(pid)))
                     yield return HostProcess.FromProcess(child);
             }
         }
