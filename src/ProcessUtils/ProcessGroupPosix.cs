@@ -43,10 +43,30 @@ namespace Pram.ProcessUtils
             }
         }
 
+        /// <summary>
+        /// The fields of /proc/&lt;pid&gt;/stat after the command name, which is in parentheses: the
+        /// state comes first, then the parent's pid.
+        /// </summary>
+        static string[] StatFields(int pid) => File.ReadAllText($"/proc/{pid}/stat").Split(") ").Last().Split(' ');
+
         static int ParentOf(int pid) => OperatingSystem.IsLinux()
-            // The command name in /proc/<pid>/stat is in parentheses; the state and the parent's pid follow it.
-            ? int.Parse(File.ReadAllText($"/proc/{pid}/stat").Split(") ").Last().Split(' ')[1])
+            ? int.Parse(StatFields(pid)[1])
             : int.Parse(PramShell.Execute("ps", "-o", "ppid=", "-p", pid.ToString()).StdOut.Trim());
+
+        /// <summary>
+        /// A killed process whose parent ended stays listed until init reaps it, though it has exited.
+        /// </summary>
+        static bool IsZombie(int pid)
+        {
+            try
+            {
+                return OperatingSystem.IsLinux() && StatFields(pid)[0] == "Z";
+            }
+            catch (IOException)
+            {
+                return true;
+            }
+        }
 
         static bool IsCurrentOrDescendant(int pid)
         {
@@ -83,7 +103,7 @@ namespace Pram.ProcessUtils
                     continue;
                 }
 
-                if (!child.HasExited && (!_onlyDescendants || IsCurrentOrDescendant(pid)))
+                if (!child.HasExited && !IsZombie(pid) && (!_onlyDescendants || IsCurrentOrDescendant(pid)))
                     yield return HostProcess.FromProcess(child);
             }
         }
