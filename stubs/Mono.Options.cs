@@ -66,13 +66,11 @@ namespace Mono.Options
 
     public class CommandOption : Option
     {
-        public Command Command { get; }
         public string CommandName { get; }
         public bool Hidden { get; }
 
         public CommandOption(Command command, string commandName = null, bool hidden = false) : base(commandName ?? command.Name, command.Help)
         {
-            Command = command;
             CommandName = commandName ?? command.Name;
             Hidden = hidden;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using NiceIO;
 using Pram.Exceptions;
 
 namespace Pram.ProcessUtils
