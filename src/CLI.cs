@@ -365,6 +365,9 @@ namespace Pram
                         }
                         using var process = new Process { StartInfo = startInfo };
                         process.Start();
+                        // The command's output is read and dropped, so that it never blocks on a full pipe.
+                        process.StandardOutput.BaseStream.CopyToAsync(System.IO.Stream.Null);
+                        process.StandardError.BaseStream.CopyToAsync(System.IO.Stream.Null);
                         // harness expects PID to bee printed to stdout once ready & nohup exit sets exit code of pram
                         Console.WriteLine(process.Id);
                         process.WaitForExit();

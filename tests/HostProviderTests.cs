@@ -166,6 +166,17 @@ namespace Pram.Tests
         }
 
         [Fact]
+        public void DetachedApplication_WritingMuchOutput_RunsToItsEnd()
+        {
+            MakeApp("sh1", "/bin/sh");
+            Run("app-deploy", "host", "sh1");
+
+            Assert.Equal(0, Run("app-start-detached", "host", "sh1", "--", "-c", "head -c 300000 /dev/zero; head -c 300000 /dev/zero >&2; touch done").ExitCode);
+
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(InstallDir("sh1:sh1"), "done")), TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
         public void AppFilePull_CopiesFilesWrittenSinceDeploy_RelativeAndAbsolutePaths()
         {
             MakeApp("sh1", "/bin/sh");
