@@ -4,6 +4,7 @@ using System.Linq;
 using Mono.Options;
 using NiceIO;
 using Pram.Exceptions;
+using Pram.ProcessUtils;
 using Xunit;
 
 namespace Pram.Tests
@@ -204,6 +205,15 @@ namespace Pram.Tests
             Assert.Contains("CFBundleName<XML>", values.Keys);
             Assert.Equal(new Version(1, 2), new AppBundleInfoPList(new NPath(plist)).BundleShortVersion);
             Assert.Throws<PramFileNotFoundException>(() => PListParser.Parse(new NPath(Root).Combine("missing.plist")));
+        }
+
+        [Fact]
+        public void DetachedStarts_LookUpBareNameOnPath()
+        {
+            Assert.Equal(7, PramShell.ExecuteDaemon(new PramShell.Command { Executable = "sh", Arguments = new[] { "-c", "exit 7" }, WorkingDirectory = Root }, false).ExitCode);
+
+            PramShell.ExecuteAndDetach(new PramShell.Command { Executable = "sh", Arguments = new[] { "-c", "touch started" }, WorkingDirectory = Root });
+            Assert.True(System.Threading.SpinWait.SpinUntil(() => File.Exists(Path.Combine(Root, "started")), TimeSpan.FromSeconds(10)));
         }
 
         [Fact]
