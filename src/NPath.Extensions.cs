@@ -220,7 +220,7 @@ namespace Pram
         
         public static NPath EnsureExecutableIfExists(this NPath path)
         {
-            if (OperatingSystem.IsWindows())
+            if (OperatingSystem.IsWindows() || !path.Exists())
                 return path;
 
             PramShell.Execute("chmod", "+x", path.ToString()!);
