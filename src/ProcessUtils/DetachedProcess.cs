@@ -25,14 +25,13 @@ namespace Pram.ProcessUtils
         public static DetachedProcess Start(PramShell.Command command)
         {
             var posix = OperatingSystem.IsLinux() || OperatingSystem.IsMacOS();
-            // As in PramShell.Execute, a bare name such as "sh" is kept for the PATH lookup.
-            var absoluteExe = command.Executable.MakeAbsolute();
             var toStart = posix
                 ? PramShell.Command.CreateDotnetInvocation(typeof(DetachedProcess).Assembly.Location,
                     CLI.AssemblyLoadPathArguments()
                         .Prepend(CLI.LogLevelOptionName(Log.Level))
                         .Append("detached-process-posix")
-                        .Append((absoluteExe.Exists() ? absoluteExe : command.Executable).ToString())
+                        // As in PramShell.Execute, a bare name such as "sh" is kept for the PATH lookup.
+                        .Append(PramShell.ExecutableToUse(command.Executable).ToString())
                         // The harness unwraps "--" again, so it reaches the command.
                         .Concat(command.Arguments.Select(arg => arg == "--" ? "\"--\"" : arg)))
                 : command;

@@ -36,6 +36,16 @@ namespace Pram.ProcessUtils
             }
         }
 
+        /// <summary>
+        /// The executable made absolute against the current directory where that names a file or
+        /// folder, else as given.
+        /// </summary>
+        internal static NPath ExecutableToUse(NPath executable)
+        {
+            var absoluteExe = executable.MakeAbsolute();
+            return absoluteExe.Exists() ? absoluteExe : executable;
+        }
+
         public static Result Execute(NPath executable, bool throwOnFailure, Stream? appOutput = null, Stream? appError = null) =>
             Execute(new Command { Executable = executable}, DefaultTimeout, throwOnFailure, appOutput, appError);
 
@@ -61,8 +71,7 @@ namespace Pram.ProcessUtils
                 // An executable given as a bare name such as "git" has no absolute file next to
                 // the working directory, so the original name is kept and left for process start
                 // to look up.
-                var absoluteExe = command.Executable.MakeAbsolute();
-                var executableToUse = absoluteExe.Exists() ? absoluteExe : command.Executable;
+                var executableToUse = ExecutableToUse(command.Executable);
 
                 // When no working directory is given, the process runs in the tool's own
                 // directory. A missing directory is rejected before start so it is not reported as
