@@ -57,11 +57,11 @@ namespace Pram
 
             var numConsumedCommandArgs = PramCommandArguments.Length;
 
-            // A trailing multi-argument takes every value from its own position onward, so no
+            // A trailing multi-argument takes every value from where it binds below, so no
             // value counts as unknown.
             if (PramCommandArguments.LastOrDefault() is PramCommandMultiArgument lastArg)
             {
-                lastArg.Values = commandArgValues.Skip(PramCommandArguments.Length - 1).ToArray();
+                lastArg.Values = Array.Empty<string>();
                 numConsumedCommandArgs = int.MaxValue;
             }
 
@@ -97,6 +97,10 @@ namespace Pram
                     if (current_arg.Required || numRequiredArgsToFollow < commandArgValues.Count - values_consumed)
                     {
                         current_arg.Set(commandArgValues[values_consumed]);
+                        // A multi-argument takes the rest from here, which is before its own
+                        // position where an optional argument took no value.
+                        if (current_arg is PramCommandMultiArgument multiArg)
+                            multiArg.Values = commandArgValues.Skip(values_consumed).ToArray();
                         ++values_consumed;
                     }
                 }

@@ -43,6 +43,10 @@ namespace Pram.Tests
             Joined(new PramCommand("c", command, rest, "test")).Invoke(new[] { "x", "-y", "z" });
             Assert.Equal(new[] { "-y", "z" }, rest.Values);
 
+            var required = new PramCommandMultiArgument("args", "Args", true);
+            Joined(new PramCommand("c", new PramCommandArgument("a", "A", false), required, "test")).Invoke(new[] { "x" });
+            Assert.Equal(new[] { "x" }, required.Values);
+
             var missing = Joined(new PramCommand("c", new PramCommandArgument("command", "Command", true), "test"));
             Assert.Throws<PramOptionException>(() => missing.Invoke(Array.Empty<string>()));
         }
