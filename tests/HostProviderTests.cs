@@ -126,6 +126,11 @@ namespace Pram.Tests
 
             Assert.Equal(0, CountRunning(Path.Combine(InstallDir("sh1:sh1"), "sh1")));
             Assert.Equal("", RunToEnd(new ProcessStartInfo("pgrep", "-x -f \"sleep 37\"") { RedirectStandardOutput = true, RedirectStandardError = true }).StdOut);
+
+            // A process that left the application's tree still holds its output pipes.
+            var started = Stopwatch.StartNew();
+            Assert.Contains("didn't finish within timeout", Fails(2, "app-start-attached", "host", "sh1", "-w", "0.5", "--", "-c", "(sleep 38 &); sleep 37"));
+            Assert.True(started.Elapsed < TimeSpan.FromSeconds(20));
         }
 
         [Fact]

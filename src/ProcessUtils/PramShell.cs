@@ -9,6 +9,7 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.Versioning;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using NiceIO;
 using Pram.Exceptions;
 
@@ -143,11 +144,10 @@ namespace Pram.ProcessUtils
                                 Log.Text($"Failed to kill process {command.Executable} within {DefaultTimeout}", LogLevel.Error);
                         }
 
-                        // The copies end only when the child closes its pipes, which can be after
-                        // a kill. They are awaited before decoding so the buffers hold all the
-                        // output.
-                        outputCopyTask.Wait();
-                        errorCopyTask.Wait();
+                        // The copies end only when the child and what it started close the pipes,
+                        // which can be after a kill. They are awaited before decoding, within the
+                        // same limit, so a process left holding a pipe cannot stall the run.
+                        Task.WaitAll(new[] { outputCopyTask, errorCopyTask }, timeout.IsInfinite ? -1 : (int)timeout.Value.TotalMilliseconds);
 
                         // GetBuffer returns the whole backing array, which is larger than the data
                         // written, so only Length bytes are decoded. When the caller passed its
