@@ -160,8 +160,8 @@ namespace Pram.ProcessUtils
                             : "[was redirected]";
 
                         // ExitCode is read after the timeout path too, so a timed-out result still
-                        // carries the code of the killed process.
-                        var result = new Result(command, process.ExitCode, process.Id, stdOut, stdErr, reachedTimeout, timeout);
+                        // carries the code of the killed process, or -1 where the kill failed.
+                        var result = new Result(command, process.HasExited ? process.ExitCode : -1, process.Id, stdOut, stdErr, reachedTimeout, timeout);
 
                         result.PrintToLog(LogLevel.VeryVerbose);
 
