@@ -275,9 +275,9 @@ namespace Pram.ProcessUtils
             // than an exception.
             var result = OperatingSystem.IsWindows() ? Execute("where", new[] { command }, throwOnFailure: false) : Execute("which", new[] { command }, throwOnFailure: false);
             #pragma warning restore CA1416
-            // The whole trimmed output becomes the path, so output with several lines, as a tool
-            // can give when a name matches more than once, yields one path with newlines in it.
-            return result.Success ? result.StdOut.Trim() : null;
+            // Where a name matches more than once, the lookup gives one path a line; the first
+            // is the one a start would run.
+            return result.Success ? result.StdOut.Trim().Split('\n')[0].TrimEnd() : null;
         }
 
         public static readonly Timeout DefaultTimeout = Timeout.FromSeconds(30);
