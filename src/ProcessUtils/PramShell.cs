@@ -341,7 +341,8 @@ namespace Pram.ProcessUtils
 
                 // When this process is itself hosted by dotnet, that same host is reused so the
                 // child runs on the same runtime.
-                var hostExe = Process.GetCurrentProcess().MainModule.FileName.ToNPath();
+                using var currentProcess = Process.GetCurrentProcess();
+                var hostExe = currentProcess.MainModule.FileName.ToNPath();
 
                 if (hostExe.FileNameWithoutExtension == "dotnet")
                 {
