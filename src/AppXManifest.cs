@@ -180,6 +180,10 @@ namespace Pram {
         }
 
         private static string GetPackageFullName(string packageFamilyName, string version, string processorArchitecture) { 
+            // A failed family-name lookup gives null, and so does this.
+            if(packageFamilyName == null) {
+                return null;
+            }
             var packageFamilyNameParts = packageFamilyName.Split('_');
             // Rebuilds the full name as Name_Version_Architecture__PublisherId from the family
             // name "Name_PublisherId"; the empty resource id gives the double underscore. A family

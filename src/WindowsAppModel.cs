@@ -55,12 +55,15 @@ namespace pram
             => $"{packageFamilyName}!{applicationId}";
 
         [SupportedOSPlatform("windows")]
-        public static string GetPackageFullName(string identityName, string publisher, string version,
+        public static string? GetPackageFullName(string identityName, string publisher, string version,
             string processorArchitecture)
             => GetPackageFullName(GetPackageFamilyName(identityName, publisher), version, processorArchitecture);
 
-        public static string GetPackageFullName(string packageFamilyName, string version, string processorArchitecture)
+        public static string? GetPackageFullName(string? packageFamilyName, string version, string processorArchitecture)
         {
+            // A failed family-name lookup gives null, and so does this.
+            if (packageFamilyName == null)
+                return null;
             var parts = packageFamilyName.Split('_');
             return $"{parts[0]}_{version}_{processorArchitecture}__{parts[1]}";
         }
