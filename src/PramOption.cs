@@ -136,9 +136,8 @@ namespace Pram
         {
             base.OnParseComplete(c);
 
-            // Runs the action for every value collected so far, so earlier values are acted on
-            // again on a repeat occurrence.
-            foreach (var v in Values)
+            // Runs the action for the values of this occurrence alone, the last ones collected.
+            foreach (var v in Values.Skip(Values.Length - c.OptionValues.Count))
                 Action?.Invoke(v);
         }
     }
