@@ -19,8 +19,8 @@ namespace Pram
         /// quotes are kept as they are.
         /// </summary>
         static string Unquote(string str)
-            => str.StartsWith("'") && str.EndsWith("'") ||
-               str.StartsWith("\"") && str.EndsWith("\"")
+            => str.Length > 1 && (str.StartsWith("'") && str.EndsWith("'") ||
+               str.StartsWith("\"") && str.EndsWith("\""))
                 ? str.Substring(1, str.Length - 2)
                 : str;
 
