@@ -41,7 +41,7 @@ namespace Pram
                     // also accepted by Enum.Parse.
                     Level = (LogLevel) Enum.Parse(typeof(LogLevel), envVarLevel, true);
                 }
-                catch (ArgumentException _)
+                catch (ArgumentException)
                 {
                     // An invalid value keeps the default level and reports the error instead of
                     // failing.
