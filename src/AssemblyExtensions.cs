@@ -38,7 +38,7 @@ namespace Pram
                 if (assemblyFile.IsEqualGetLastWriteTimeUtc(file))
                     return false;
 
-                using var _ = new LockFile((NPath)$"{file}.resource-lock");
+                using var _ = new LockFile($"{file}.resource-lock");
 
                 using (var stream = new FileStream(file.ToString(SlashMode.Native), FileMode.Create))
                     assembly.ExtractResource(resource, stream);

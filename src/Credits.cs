@@ -49,14 +49,14 @@ namespace Pram {
                 int remainder = credits.Length + lastWidth;
 
                 Console.Out.Write((char)27);
-                Console.Out.Write((char)'7');
+                Console.Out.Write('7');
                 Console.Out.Write("[ " + paddedCredits.Substring(offset % remainder, lastWidth) + " ]");
                 
                 // Roughly 20 frames per second.
                 System.Threading.Thread.Sleep(50);
 
                 Console.Out.Write((char)27);
-                Console.Out.Write((char)'8');
+                Console.Out.Write('8');
                 offset++;
             }
         }

@@ -65,7 +65,7 @@ namespace Pram
             }
 
             applicationName = id.Substring(0, separatorIndex);
-            executablePathWithinApp = (NPath)id.Substring(separatorIndex + 1, id.Length - separatorIndex - 1);
+            executablePathWithinApp = id.Substring(separatorIndex + 1, id.Length - separatorIndex - 1);
             return true;
         }
 
@@ -131,8 +131,8 @@ namespace Pram
                 {
                     // Extensions are tried in the given order. Within one extension, the order of
                     // DetectionCandidateFilenames decides which name wins.
-                    var hardcodedCandidateFiles = DetectionCandidateFilenames.Select(c => new NPath(c).ChangeExtension(@extension)).ToArray();
-                    var detectedFile = hardcodedCandidateFiles.FirstOrDefault(c => candidateFiles.Any(@file => (NPath) @file.FileName == c));
+                    var hardcodedCandidateFiles = DetectionCandidateFilenames.Select(c => new NPath(c).ChangeExtension(extension)).ToArray();
+                    var detectedFile = hardcodedCandidateFiles.FirstOrDefault(c => candidateFiles.Any(file => file.FileName == c));
                     if (detectedFile != null)
                     {
                         Log.Line($"Found top level file that matches one of the hardcoded candidate names. ({hardcodedCandidateFiles.InQuotes().SeparateWithComma()})", LogLevel.Verbose);
