@@ -20,9 +20,8 @@ namespace Pram {
             select name).SeparateWith(", ");
 
         public static int DisplayCredits() {
-            var revision = Revision;
             var credits = CreditsLine;
-            Console.Out.Write("Pram (" + revision + ")\n");
+            Console.Out.Write("Pram (" + Revision + ")\n");
             
             // Redirected output gets the plain line and returns. On a console the loop below never
             // returns.

@@ -78,13 +78,10 @@ namespace Pram
 
             // Attached runs refuse to start a duplicate, since output could not be captured from
             // the existing process.
-            var alreadyRunning = GetProcesses().Any();
-            if (alreadyRunning)
+            if (GetProcesses().Any())
                 throw new PramException("Application is already running");
 
-            var exitState = Execute(command, waitTimeout, throwOnFailure: false, appOutput: appOutput, appError: appError).ThrowOnTimeout();
-
-            return exitState.ExitCode;
+            return Execute(command, waitTimeout, throwOnFailure: false, appOutput: appOutput, appError: appError).ThrowOnTimeout().ExitCode;
         }
 
         public override void Kill()

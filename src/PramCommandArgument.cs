@@ -24,11 +24,10 @@ namespace Pram
             const int tabWidth = 31;
             string spacing = new string(' ', defaultWidth - NameString.Length - 1);
 
-            var description = Description;
             var tabs = new string(' ', tabWidth);
             var lineSeparator = "\n" + tabs;
 
-            return $" {NameString}{spacing}{description.WrappedLines(51, 49).SeparateWith(lineSeparator)}\n\n";
+            return $" {NameString}{spacing}{Description.WrappedLines(51, 49).SeparateWith(lineSeparator)}\n\n";
         }
 
 
