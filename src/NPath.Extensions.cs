@@ -273,29 +273,29 @@ namespace Pram
                     $"Replacement character '{replacementChar}' is itself an invalid file name character",
                     nameof(replacementChar));
 
-            var path1 = path.ToString()!;
-            var stringBuilder = new StringBuilder(path1.Length);
-            for (int i = 0; i < path1.Length; ++i)
+            var pathText = path.ToString()!;
+            var stringBuilder = new StringBuilder(pathText.Length);
+            for (int i = 0; i < pathText.Length; ++i)
             {
                 // Slashes are kept as separators even where the platform marks them invalid in
                 // names.
-                if (!IsSlash(path1[i]))
+                if (!IsSlash(pathText[i]))
                 {
                     // keep "C:"
-                    if (i == 1 && path1[i] == ':')
+                    if (i == 1 && pathText[i] == ':')
                     {
-                        stringBuilder.Append(path1[i]);
+                        stringBuilder.Append(pathText[i]);
                         continue;
                     }
 
-                    if (invalidChars.Contains(path1[i]))
+                    if (invalidChars.Contains(pathText[i]))
                     {
                         stringBuilder.Append(replacementChar);
                         continue;
                     }
                 }
 
-                stringBuilder.Append(path1[i]);
+                stringBuilder.Append(pathText[i]);
             }
 
             return new NPath(stringBuilder.ToString());

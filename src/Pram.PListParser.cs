@@ -58,19 +58,19 @@ namespace Pram
             IEnumerable<XElement> elements)
         {
             var result = new Dictionary<string, object>();
-            var regroup = elements as XElement[] ?? elements.ToArray();
+            var elementArray = elements as XElement[] ?? elements.ToArray();
             // Children alternate a key element and its value element, hence the step of two.
-            for (var i = 0; i < regroup.Length; i += 2)
+            for (var i = 0; i < elementArray.Length; i += 2)
             {
-                var keyName = regroup.ElementAt(i);
-                var valueName = regroup.ElementAt(i + 1);
+                var keyElement = elementArray.ElementAt(i);
+                var valueElement = elementArray.ElementAt(i + 1);
 
                 // A repeated key keeps its last value.
-                result[keyName.Value] = ParseValue(valueName);
+                result[keyElement.Value] = ParseValue(valueElement);
 
                 // The raw value element is also kept under the key plus "<XML>", e.g.
                 // "CFBundleName<XML>", for callers that need the untyped form.
-                result[keyName.Value + "<XML>"] = valueName;
+                result[keyElement.Value + "<XML>"] = valueElement;
             }
 
             return result;
