@@ -35,7 +35,7 @@ namespace Pram
             var envVariablesText =
                 EnvironmentVariables
                     .Append(PramDirectoryEnvVar)
-                    .Select(var => string.Format("{0,22}: {1}", var.Name, var.Value ?? "<none>"))
+                    .Select(envVar => string.Format("{0,22}: {1}", envVar.Name, envVar.Value ?? "<none>"))
                     .SeparateWith("\n");
 
             Log.Text("Used environment variables and current values:\n" + envVariablesText, LogLevel.Verbose);
